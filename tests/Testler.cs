@@ -15,6 +15,7 @@ internal static class Testler
     private static int Main()
     {
         Dene("ilk kurulum gömülü paketten", IlkKurulum);
+        Dene("hedefsiz: bilinen klasöre kurulum ve güncelleme", BilinenKlasorler);
         Console.WriteLine(gecen + " passed, " + kalan + " failed");
         return kalan == 0 ? 0 : 1;
     }
@@ -27,6 +28,17 @@ internal static class Testler
         Bekle(s["klasor"] == Path.Combine(d, "K") && s["surum"] == "1.0.0" && s["guncelleme"] == "0"
             && s["dosya"] == "1" && s["kaynak"] == "gömülü" && s["indirme_hatasi"] == "", "sonuç alanları");
         Bekle(File.ReadAllText(Path.Combine(d, "K", "manifest.json")).Contains("\"1.0.0\""), "K'daki manifest");
+    }
+
+    private static void BilinenKlasorler(string d)
+    {
+        // Mono'da Windows klasörü yok: sürücü kökü çalışma klasöründeki “C:\” olur.
+        string kok = "C:\\/UYAP Evrak İndirici";
+        var s = Kur(d, 0, "--paket-adresi", "yok");
+        Bekle(s["klasor"] == kok && s["guncelleme"] == "0", "ilk kurulumun klasörü");
+        Bekle(File.Exists(Path.Combine(d, kok, "manifest.json")), "kurulan manifest");
+        s = Kur(d, 0, "--paket-adresi", "yok");
+        Bekle(s["klasor"] == kok && s["guncelleme"] == "1", "güncellemenin klasörü");
     }
 
     // --- yardımcılar ---------------------------------------------------

@@ -312,7 +312,8 @@ internal static class Kurucu
     /// <summary>Kurulumun arandığı ve yapılabileceği klasörler.</summary>
     private static string[] BilinenKlasorler()
     {
-        string kok = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+        string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        string kok = windows.Length > 0 ? Path.GetPathRoot(windows) : null;
         if (string.IsNullOrEmpty(kok))
             kok = "C:\\";
         string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
