@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Security;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -55,29 +54,29 @@ internal static class Kurucu
     [STAThread]
     private static int Main(string[] args)
     {
-        Ayarlar s = Ayarlar.Oku(args);
+        Ayarlar a = Ayarlar.Oku(args);
         Yaz("kurucu basladi" + (args.Length > 0 ? ": " + string.Join(" ", args) : ""));
 
         Sonuc sonuc;
         try
         {
-            sonuc = Kur(s);
+            sonuc = Kur(a);
         }
         catch (Exception x)
         {
             Yaz("HATA: " + x);
-            if (s.SonucDosyasi != null)
-                SonucYaz(s.SonucDosyasi, null, x.Message);
-            if (!s.Sessiz && s.Resim == null)
+            if (a.SonucDosyasi != null)
+                SonucYaz(a.SonucDosyasi, null, x.Message);
+            if (!a.Sessiz && a.Resim == null)
                 MessageBox.Show("Kurulum tamamlanamadı: " + x.Message + "\n\nAyrıntı: " + Gunluk,
                     "UYAP Evrak İndirici — Kurulum", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
 
-        if (s.SonucDosyasi != null)
-            SonucYaz(s.SonucDosyasi, sonuc, null);
+        if (a.SonucDosyasi != null)
+            SonucYaz(a.SonucDosyasi, sonuc, null);
 
-        if (s.Sessiz)
+        if (a.Sessiz)
             return 0;
 
         try { SetProcessDPIAware(); }
@@ -88,12 +87,12 @@ internal static class Kurucu
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
         try
         {
-            Application.Run(new Rehber(sonuc, s));
+            Application.Run(new Rehber(sonuc, a));
         }
         catch (Exception x)
         {
             Yaz("pencere hatasi: " + x);
-            if (s.Resim != null)
+            if (a.Resim != null)
                 return 1; // test pencereyi gösteremedi, kurulum yine de tamam
             MessageBox.Show(
                 "Dosyalar hazır: " + sonuc.Klasor + "\n\n" +
@@ -263,7 +262,7 @@ internal static class Kurucu
         istek.Timeout = 20000;
         istek.ReadWriteTimeout = 20000;
         istek.UserAgent = "UYAP-Evrak-Indirici-Kurucu";
-        using (var r = (HttpWebResponse)istek.GetResponse())
+        using (var r = istek.GetResponse())
         using (Stream ak = r.GetResponseStream())
         using (var m = new MemoryStream())
         {
@@ -538,8 +537,7 @@ internal static class Kurucu
         string pf86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
         string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
-        string exe = "chrome.exe";
-        string chrome = UygulamaYolu(exe, new string[] {
+        string chrome = UygulamaYolu("chrome.exe", new string[] {
             Path.Combine(pf, "Google\\Chrome\\Application\\chrome.exe"),
             Path.Combine(pf86, "Google\\Chrome\\Application\\chrome.exe"),
             Path.Combine(local, "Google\\Chrome\\Application\\chrome.exe"),
@@ -547,8 +545,7 @@ internal static class Kurucu
         if (chrome != null)
             return new Tarayici { Ad = "Chrome", Yol = chrome, Sayfa = "chrome://extensions/" };
 
-        exe = "msedge.exe";
-        string edge = UygulamaYolu(exe, new string[] {
+        string edge = UygulamaYolu("msedge.exe", new string[] {
             Path.Combine(pf86, "Microsoft\\Edge\\Application\\msedge.exe"),
             Path.Combine(pf, "Microsoft\\Edge\\Application\\msedge.exe"),
         });
@@ -605,7 +602,7 @@ internal static class Kurucu
             u.Append("ad_korundu=").Append(s.AdKorundu ? "1" : "0").Append("\n");
             u.Append("yedek=").Append(s.Yedek ?? "").Append("\n");
             u.Append("dosya=").Append(s.Dosya).Append("\n");
-            u.Append("silinen=").Append(string.Join(",", s.Silinen.ToArray())).Append("\n");
+            u.Append("silinen=").Append(string.Join(",", s.Silinen)).Append("\n");
             u.Append("tarayici=").Append(s.Tarayici == null ? "" : s.Tarayici.Ad + "|" + s.Tarayici.Yol).Append("\n");
             u.Append("kaynak=").Append(s.Kaynak).Append("\n");
             u.Append("gomulu_surum=").Append(s.GomuluSurum ?? "").Append("\n");
