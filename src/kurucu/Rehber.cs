@@ -37,64 +37,64 @@ class Rehber : Form
             ShowInTaskbar = false;
         }
 
-        var tel = new FlowLayoutPanel
+        var sutun = new FlowLayoutPanel
         {
             FlowDirection = FlowDirection.TopDown, WrapContents = false,
             AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
             Padding = new Padding(Px(22), Px(18), Px(22), Px(16))
         };
-        Controls.Add(tel);
+        Controls.Add(sutun);
 
         var tr = s.Tarayici;
-        string Tarayici = tr == null ? "Chrome" : tr.Ad;
-        string hedef = tr == null ? "Chrome'da" : tr.Da;
+        string tarayiciAdi = tr == null ? "Chrome" : tr.Ad;
+        string tarayicida = tr == null ? "Chrome'da" : tr.Da;
 
         if (!s.Guncelleme)
         {
-            tel.Controls.Add(Baslik("Dosyalar hazır. Son üç adım " + hedef + "."));
-            tel.Controls.Add(Paragraf(Tarayici + ", mağaza dışından gelen eklentileri güvenlik gereği "
+            sutun.Controls.Add(Baslik("Dosyalar hazır. Son üç adım " + tarayicida + "."));
+            sutun.Controls.Add(Paragraf(tarayiciAdi + ", mağaza dışından gelen eklentileri güvenlik gereği "
                                       + "yalnız sizin onayınızla ekler. Bu yüzden son üç tıklamayı siz yaparsınız; bunu bir kez yapmanız yeter."));
         }
         else
         {
             string surum = s.EskiSurum != null && s.EskiSurum != s.Surum ? s.EskiSurum + " → " + s.Surum : s.Surum;
-            tel.Controls.Add(Baslik("UYAP Evrak İndirici güncellendi (" + surum + ")."));
-            tel.Controls.Add(Paragraf("Yeni sürümün çalışması için eklenti sayfasını açın (1. adım) ve "
+            sutun.Controls.Add(Baslik("UYAP Evrak İndirici güncellendi (" + surum + ")."));
+            sutun.Controls.Add(Paragraf("Yeni sürümün çalışması için eklenti sayfasını açın (1. adım) ve "
                                       + "“" + s.Ad + "” kartındaki ↻ (yeniden yükle) düğmesine basın. "
                                       + "Ardından açık UYAP sekmesini F5 ile bir kez yenileyin. Kart sayfada yoksa 2. ve 3. adımları da uygulayın."));
         }
 
         bool edge = tr != null && tr.Ad == "Edge";
-        tel.Controls.Add(Adim("1", edge
+        sutun.Controls.Add(Adim("1", edge
             ? "Edge'de sağ üst köşedeki üç nokta simgesine tıklayın, “Uzantılar”ı ve ardından “Uzantıları yönet”i seçin. Adres çubuğuna edge://extensions yazıp Enter'a basmak da olur."
             : "Chrome'da sağ üst köşedeki üç nokta simgesine tıklayın, “Uzantılar”ın üzerine gelip “Uzantıları yönet”i seçin. Adres çubuğuna chrome://extensions yazıp Enter'a basmak da olur."));
-        tel.Controls.Add(Adim("2", edge
+        sutun.Controls.Add(Adim("2", edge
             ? "Açılan sayfada, soldaki menünün altındaki “Geliştirici modu” anahtarını açın."
             : "Açılan sayfada, sağ üstteki “Geliştirici modu” anahtarını açın."));
-        tel.Controls.Add(Adim("3", (edge
+        sutun.Controls.Add(Adim("3", (edge
             ? "Üstte beliren ve “Paketlenmemiş” diye başlayan yükleme düğmesine tıklayın. "
             : "Sol üstte beliren “Paketlenmemiş öğe yükle” düğmesine tıklayın. ")
             + "Açılan pencerede en alttaki “Klasör” kutusuna Ctrl+V ile yapıştırıp “Klasör Seç”e basın. "
             + "Yapıştırılacak klasör panoya kopyalandı:"));
-        tel.Controls.Add(YolSatiri());
+        sutun.Controls.Add(YolSatiri());
 
         if (!s.Guncelleme)
-            tel.Controls.Add(Paragraf("Kart “" + s.Ad + " " + s.Surum + "” adıyla görünür. Simge araç çubuğunda "
+            sutun.Controls.Add(Paragraf("Kart “" + s.Ad + " " + s.Surum + "” adıyla görünür. Simge araç çubuğunda "
                                       + "yoksa yapboz parçası simgesine tıklayıp eklentiyi raptiyeyle sabitleyin."));
-        tel.Controls.Add(Not("Bu klasörü silmeyin ve taşımayın; " + Tarayici + " eklentiyi her açılışta buradan okur."));
+        sutun.Controls.Add(Not("Bu klasörü silmeyin ve taşımayın; " + tarayiciAdi + " eklentiyi her açılışta buradan okur."));
         if (!s.Guncelleme)
-            tel.Controls.Add(Not("Eklenti sayfasında başka bir klasörden eklenmiş eski bir “UYAP Evrak İndirici” kartı varsa onu “Kaldır” ile silin."));
+            sutun.Controls.Add(Not("Eklenti sayfasında başka bir klasörden eklenmiş eski bir “UYAP Evrak İndirici” kartı varsa onu “Kaldır” ile silin."));
         if (s.AdKorundu)
-            tel.Controls.Add(Not("Eklentinin adı “" + s.Ad + "” olarak korundu."));
+            sutun.Controls.Add(Not("Eklentinin adı “" + s.Ad + "” olarak korundu."));
         if (s.Yedek != null)
-            tel.Controls.Add(Not("Önceki sürümün yedeği: " + s.Yedek));
+            sutun.Controls.Add(Not("Önceki sürümün yedeği: " + s.Yedek));
         if (s.Kaynak == "indirildi")
-            tel.Controls.Add(Not("Eklentinin en yeni sürümü (" + s.Surum + ") indirme.example'dan indirildi."));
+            sutun.Controls.Add(Not("Eklentinin en yeni sürümü (" + s.Surum + ") indirme.example'dan indirildi."));
         else if (s.IndirmeHatasi != null)
-            tel.Controls.Add(Not("İnternetten en yeni sürüm alınamadı; kurucunun içindeki " + s.Surum +
+            sutun.Controls.Add(Not("İnternetten en yeni sürüm alınamadı; kurucunun içindeki " + s.Surum +
                                  " kuruldu. İnternet varken kurucuyu yeniden çalıştırırsanız en yeni sürüme geçer."));
         if (tr == null)
-            tel.Controls.Add(Uyari("Bu bilgisayarda Chrome ya da Edge bulunamadı. Chrome'u kurduktan sonra "
+            sutun.Controls.Add(Uyari("Bu bilgisayarda Chrome ya da Edge bulunamadı. Chrome'u kurduktan sonra "
                                    + "bu programı yeniden çalıştırın; dosyalar yerinde duruyor."));
 
         var altsira = new FlowLayoutPanel
@@ -109,12 +109,12 @@ class Rehber : Form
         AcceptButton = kapat;
         CancelButton = kapat;
         kapatDugmesi = kapat;
-        tel.Controls.Add(altsira);
+        sutun.Controls.Add(altsira);
 
         durum = Yazi("", new Font("Segoe UI", 9f));
         durum.ForeColor = Color.FromArgb(0x1b, 0x6e, 0x3a);
         durum.Margin = new Padding(0, Px(8), 0, 0);
-        tel.Controls.Add(durum);
+        sutun.Controls.Add(durum);
     }
 
     int Px(int x) { return (int)Math.Round(x * k); }
@@ -159,7 +159,7 @@ class Rehber : Form
 
     Control YolSatiri()
     {
-        var s2 = new FlowLayoutPanel
+        var satir = new FlowLayoutPanel
         {
             FlowDirection = FlowDirection.LeftToRight, WrapContents = false,
             AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
@@ -173,9 +173,9 @@ class Rehber : Form
         };
         var dugme = Dugme("Kopyala");
         dugme.Click += (s3, e) => Kopyala();
-        s2.Controls.Add(kutu);
-        s2.Controls.Add(dugme);
-        return s2;
+        satir.Controls.Add(kutu);
+        satir.Controls.Add(dugme);
+        return satir;
     }
 
     Button Dugme(string metin)
@@ -231,22 +231,22 @@ class Rehber : Form
 
     Control Adim(string no, string metin)
     {
-        var s2 = new TableLayoutPanel
+        var tablo = new TableLayoutPanel
         {
             ColumnCount = 2, RowCount = 1,
             AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
             Margin = new Padding(0, 0, 0, Px(8))
         };
-        s2.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        s2.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        tablo.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        tablo.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         var rakam = Yazi(no + ".", new Font("Segoe UI Semibold", 10f));
         rakam.MinimumSize = new Size(Px(22), 0);
         rakam.Margin = new Padding(0, 0, Px(4), 0);
         var yazi = Yazi(metin, Font);
         yazi.MaximumSize = new Size(genislik - Px(26), 0);
         yazi.Margin = new Padding(0);
-        s2.Controls.Add(rakam, 0, 0);
-        s2.Controls.Add(yazi, 1, 0);
-        return s2;
+        tablo.Controls.Add(rakam, 0, 0);
+        tablo.Controls.Add(yazi, 1, 0);
+        return tablo;
     }
 }
